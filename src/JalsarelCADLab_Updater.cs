@@ -69,7 +69,12 @@ class Package
             if (!key.VerifyData(manifest, sigBytes))
                 throw new UpdateRefused("توقيع ملف التحديث مش سليم - الملف ده مش من صاحب البرنامج أو اتعدّل.");
         }
+        return FromManifest(manifest, entries);
+    }
 
+    /// The rules of a manifest whose signature has already been checked by Open.
+    public static Package FromManifest(byte[] manifest, Dictionary<string, byte[]> entries)
+    {
         Package p = new Package();
         Dictionary<string, object> m;
         try { m = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(Encoding.UTF8.GetString(manifest)); }
@@ -221,7 +226,7 @@ static class Updater
     }
 
     // -------- check: answer whether an update may be offered ---------------
-    static int Check(string pkgPath, string result)
+    static int Check(string pkgPath, string result, Package opened = null)
     {
         var o = new Dictionary<string, object>();
         string cur = CurrentVersion();
@@ -229,7 +234,7 @@ static class Updater
         int code = 0;
         try
         {
-            Package p = Package.Open(pkgPath);
+            Package p = opened ?? Package.Open(pkgPath);
             o["ok"] = true; o["version"] = p.Version; o["notes"] = p.Notes; o["mandatory"] = p.Mandatory;
             o["downgrade"] = Package.ParseVer(p.Version) < Package.ParseVer(cur);
             Version min = Package.ParseVer(p.MinVersion);
@@ -316,14 +321,14 @@ static class Updater
         throw new IOException("مقدرتش أبدّل " + Path.GetFileName(target) + ": " + (last == null ? "" : last.Message));
     }
 
-    static int Apply(string pkgPath)
+    static int Apply(string pkgPath, Package opened = null)
     {
         string cur = CurrentVersion();
         Log("---- update " + pkgPath + " (installed " + cur + ")");
         Package p;
         try
         {
-            p = Package.Open(pkgPath);
+            p = opened ?? Package.Open(pkgPath);
             Version min = Package.ParseVer(p.MinVersion);
             if (min != null && Package.ParseVer(cur) < min)
                 throw new UpdateRefused("النسخة دي محتاجة نسخة " + p.MinVersion + " على الأقل. سطّب البرنامج يدوي الأول.");
