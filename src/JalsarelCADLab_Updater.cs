@@ -378,7 +378,7 @@ static class Updater
         try
         {
             Directory.CreateDirectory(Dir);
-            foreach (PkgFile f in p.Files) { ReplaceFile(Path.Combine(Dir, f.Name), f.Data); done.Add(f.Name); }
+            foreach (PkgFile f in p.Files) { done.Add(f.Name); ReplaceFile(Path.Combine(Dir, f.Name), f.Data); }
         }
         catch (Exception ex) { failure = ex.Message; }
 
