@@ -358,8 +358,8 @@ static class Updater
             Directory.CreateDirectory(verDir);
             foreach (PkgFile f in p.Files)
             {
-                string cur0 = Path.Combine(Dir, f.Name);
-                if (File.Exists(cur0)) File.Copy(cur0, Path.Combine(verDir, f.Name), true);
+                string live = Path.Combine(Dir, f.Name);
+                if (File.Exists(live)) File.Copy(live, Path.Combine(verDir, f.Name), true);
                 else added.Add(f.Name); // the new version adds it; rollback removes it
             }
             File.WriteAllLines(Path.Combine(verDir, "_added.txt"), added.ToArray());
