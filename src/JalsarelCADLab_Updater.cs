@@ -350,20 +350,20 @@ static class Updater
 
         // Only AFTER the update is verified good do the files about to change get
         // backed up under Data\update\backup.
-        string verDir = Path.Combine(UpdDir, "backup");
+        string backupDir = Path.Combine(UpdDir, "backup");
         var added = new List<string>(); var done = new List<string>();
         try
         {
-            if (Directory.Exists(verDir)) Directory.Delete(verDir, true);
-            Directory.CreateDirectory(verDir);
+            if (Directory.Exists(backupDir)) Directory.Delete(backupDir, true);
+            Directory.CreateDirectory(backupDir);
             foreach (PkgFile f in p.Files)
             {
                 string live = Path.Combine(Dir, f.Name);
-                if (File.Exists(live)) File.Copy(live, Path.Combine(verDir, f.Name), true);
+                if (File.Exists(live)) File.Copy(live, Path.Combine(backupDir, f.Name), true);
                 else added.Add(f.Name); // the new version adds it; rollback removes it
             }
-            File.WriteAllLines(Path.Combine(verDir, "_added.txt"), added.ToArray());
-            File.WriteAllText(Path.Combine(verDir, "_version.txt"), cur);
+            File.WriteAllLines(Path.Combine(backupDir, "_added.txt"), added.ToArray());
+            File.WriteAllText(Path.Combine(backupDir, "_version.txt"), cur);
         }
         catch (Exception ex)
         {
@@ -404,7 +404,7 @@ static class Updater
         foreach (string name in done)
             try
             {
-                string backed = Path.Combine(verDir, name), live = Path.Combine(Dir, name);
+                string backed = Path.Combine(backupDir, name), live = Path.Combine(Dir, name);
                 if (File.Exists(backed)) ReplaceFile(live, File.ReadAllBytes(backed));
                 else if (added.Contains(name)) File.Delete(live);
             }
